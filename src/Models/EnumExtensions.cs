@@ -4,7 +4,7 @@ using System.Reflection;
 
 namespace LantaRa.Models
 {
-    public static class EnumExtensions
+    public static partial class EnumExtensions
     {
         /// <summary>
         /// Returns the first DescriptionAttribute text, or the member name when there is none.

@@ -140,3 +140,36 @@ public class SnapshotMeta
             ? $"{TotalSizeBytes / 1024.0:F1} KB"
             : $"{TotalSizeBytes / (1024.0 * 1024.0):F2} MB";
 }
+
+/// <summary>
+/// A prompt template kept in templates.json; Kind holds the description text of a TemplateKind.
+/// </summary>
+public class PromptTemplate
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = Guid.NewGuid().ToString();
+
+    [JsonPropertyName("title")]
+    public string Title { get; set; } = string.Empty;
+
+    [JsonPropertyName("descriptionText")]
+    public string DescriptionText { get; set; } = string.Empty;
+
+    [JsonPropertyName("promptContent")]
+    public string PromptContent { get; set; } = string.Empty;
+
+    [JsonPropertyName("kind")]
+    public string Kind { get; set; } = Models.TemplateKind.Custom.GetDescription();
+
+    [JsonPropertyName("targetFileName")]
+    public string TargetFileName { get; set; } = "GEMINI.md";
+
+    [JsonPropertyName("isPresetTemplate")]
+    public bool IsPresetTemplate { get; set; }
+
+    [JsonPropertyName("createdAt")]
+    public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+
+    [JsonPropertyName("updatedAt")]
+    public DateTime UpdatedAt { get; set; } = DateTime.UtcNow;
+}

@@ -95,7 +95,7 @@ namespace LantaRa.Services
         private List<string> FilterFilesByScope(string[] files, RestoreScope scope)
         {
             // ConfigsOnly means every non-".md" file; an unknown scope restores all files.
-            if (scope == RestoreScope.All) return files.ToList();
+            if (scope == RestoreScope.AllFiles) return files.ToList();
             if (scope == RestoreScope.MarkdownOnly) return files.Where(f => Path.GetExtension(f).Equals(".md", StringComparison.OrdinalIgnoreCase)).ToList();
             if (scope == RestoreScope.ConfigsOnly) return files.Where(f => !Path.GetExtension(f).Equals(".md", StringComparison.OrdinalIgnoreCase)).ToList();
             return files.ToList();

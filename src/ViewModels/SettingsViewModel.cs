@@ -245,7 +245,7 @@ namespace LantaRa.ViewModels
             _configService.SaveConfig(config);
 
             // An unrecognised description falls back to Disabled.
-            var autoLaunchStateEnum = SelectedAutoLaunch.FromDescription<AutoLaunchState>(AutoLaunchState.Disabled);
+            var autoLaunchStateEnum = EnumExtensions.FromDescription(SelectedAutoLaunch, AutoLaunchState.Disabled);
             // Applied after saving the config, so the start-minimized choice is passed along with
             // the auto-launch state.
             _startupManager.SetLaunchState(autoLaunchStateEnum, StartMinimizedOnStartup);
