@@ -157,9 +157,11 @@ namespace LantaRa.ViewModels
             SelectedTemplate.Kind = EditKind;
             SelectedTemplate.TargetFileName = EditFileName;
 
+            var savedId = SelectedTemplate.Id;
             _templateService.UpdateTemplate(SelectedTemplate);
-            // After the refresh, selection moves to the first template, not the one just saved.
             RefreshTemplates();
+            // Reselect by Id, because the refresh replaced the saved instance and selected the first.
+            SelectedTemplate = Templates.FirstOrDefault(t => t.Id == savedId);
             StatusMessage = $"テンプレート [{EditTitle}] を保存しました。";
         }
 
