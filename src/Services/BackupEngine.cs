@@ -134,10 +134,14 @@ namespace LantaRa.Services
             };
 
             // Order matters: the new entry must be in history before pruning, since pruning keeps
-            // the first entries of the list.
+            // the first entries of the list. A safety snapshot does not prune, so the snapshot being
+            // restored survives it; the next backup prunes as usual.
             SaveSnapshotMeta(snapshotPath, meta);
             UpdateHistory(destRoot, meta);
-            PruneOldSnapshots(destRoot, config.MaxSnapshotsLimit);
+            if (triggerType != BackupTriggerType.PreRestoreSafety)
+            {
+                PruneOldSnapshots(destRoot, config.MaxSnapshotsLimit);
+            }
 
             return new BackupResult
             {

@@ -51,8 +51,9 @@ namespace LantaRa.Services
                 return new RestoreResult { IsSuccess = false, ErrorMessage = "スナップショットのデータフォルダが存在しません。" };
             }
 
-            // The safety backup runs before anything is overwritten; its failure does not stop the
-            // restore, and its Id is then null.
+            // The safety backup runs before anything is overwritten and prunes nothing, so this
+            // snapshot is still there to read; its failure does not stop the restore, and its Id
+            // is then null.
             var safetyResult = _backupEngine.ExecuteBackup(BackupTriggerType.PreRestoreSafety, $"復元前自動退避 ({snapshotId})");
 
             int restoredCount = 0;
