@@ -55,27 +55,14 @@ namespace LantaRa.ViewModels
     }
 
     /// <summary>
-    /// Command over an async action; the view models guard overlapping runs with their own IsBusy.
+    /// Command over an async action, run as async void as WPF commands are; the view models guard
+    /// overlapping runs with their own IsBusy.
     /// </summary>
-    public class AsyncRelayCommand : ICommand
+    public class AsyncRelayCommand : RelayCommand
     {
-        private readonly Func<Task> _execute;
-        private readonly Func<bool>? _canExecute;
-
         public AsyncRelayCommand(Func<Task> execute, Func<bool>? canExecute = null)
+            : base(async () => await execute(), canExecute)
         {
-            _execute = execute;
-            _canExecute = canExecute;
         }
-
-        public event EventHandler? CanExecuteChanged
-        {
-            add => CommandManager.RequerySuggested += value;
-            remove => CommandManager.RequerySuggested -= value;
-        }
-
-        public bool CanExecute(object? parameter) => _canExecute?.Invoke() ?? true;
-
-        public async void Execute(object? parameter) => await _execute();
     }
 }
