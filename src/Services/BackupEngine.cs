@@ -102,24 +102,39 @@ namespace LantaRa.Services
             var relativeFilePaths = new List<string>();
             long totalSize = 0;
 
-            foreach (var (sourceRoot, filePath) in filesToCopy)
+            try
             {
-                // Paths are relative to their own source root, so two sources holding the same
-                // relative name overwrite each other in data.
-                var relativeName = Path.GetRelativePath(sourceRoot, filePath);
-                var safeRelativeName = relativeName.Replace('\\', '/');
-                var destFilePath = Path.Combine(dataPath, relativeName);
-
-                var destDir = Path.GetDirectoryName(destFilePath);
-                if (!string.IsNullOrEmpty(destDir) && !Directory.Exists(destDir))
+                foreach (var (sourceRoot, filePath) in filesToCopy)
                 {
-                    Directory.CreateDirectory(destDir);
-                }
+                    // Paths are relative to their own source root; a name that an earlier source
+                    // already holds in data is kept under this source's folder name instead.
+                    var relativeName = Path.GetRelativePath(sourceRoot, filePath);
+                    var destFilePath = Path.Combine(dataPath, relativeName);
+                    if (File.Exists(destFilePath))
+                    {
+                        relativeName = Path.Combine(Path.GetFileName(Path.TrimEndingDirectorySeparator(sourceRoot)), relativeName);
+                        destFilePath = Path.Combine(dataPath, relativeName);
+                    }
+                    var safeRelativeName = relativeName.Replace('\\', '/');
 
-                File.Copy(filePath, destFilePath, overwrite: true);
-                var info = new FileInfo(destFilePath);
-                totalSize += info.Length;
-                relativeFilePaths.Add(safeRelativeName);
+                    var destDir = Path.GetDirectoryName(destFilePath);
+                    if (!string.IsNullOrEmpty(destDir) && !Directory.Exists(destDir))
+                    {
+                        Directory.CreateDirectory(destDir);
+                    }
+
+                    File.Copy(filePath, destFilePath, overwrite: true);
+                    var info = new FileInfo(destFilePath);
+                    totalSize += info.Length;
+                    relativeFilePaths.Add(safeRelativeName);
+                }
+            }
+            catch (Exception ex)
+            {
+                // A file that cannot be copied fails the backup, and the partial snapshot folder,
+                // which never reaches history, is removed.
+                try { Directory.Delete(snapshotPath, recursive: true); } catch { }
+                return new BackupResult { IsSuccess = false, ErrorMessage = $"ファイルコピー失敗: {ex.Message}" };
             }
 
             var meta = new SnapshotMeta
@@ -177,7 +192,7 @@ namespace LantaRa.Services
             var snapshotFolder = Path.Combine(destinationRoot, "snapshots", snapshotId.Replace('/', Path.DirectorySeparatorChar));
             if (Directory.Exists(snapshotFolder))
             {
-                try { Directory.Delete(snapshotFolder, recursive: true); } catch { }
+                try { Directory.Delete(snapshotFolder, recursive: true); } catch { return; }
             }
 
             // Removes the date folder once its last snapshot is gone.
@@ -187,7 +202,8 @@ namespace LantaRa.Services
                 try { Directory.Delete(parent, recursive: false); } catch { }
             }
 
-            // The history entry is removed even when deleting the folder failed silently.
+            // The history entry is kept when the folder could not be deleted, so the snapshot
+            // stays listed and the next delete or prune tries it again.
             var history = LoadHistory(destinationRoot);
             history.RemoveAll(x => x.Id == snapshotId);
             var historyFile = Path.Combine(destinationRoot, "history.json");
@@ -201,13 +217,15 @@ namespace LantaRa.Services
             // Extensions are matched with a leading dot added and ignoring case, so "md" and ".MD"
             // both match "x.md".
             var normalizedExts = extensions.Select(ext => ext.StartsWith('.') ? ext : "." + ext).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var searchOption = includeSubDirs ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+            // Folders the process cannot open are skipped, so the rest of the source is still
+            // backed up; hidden and system files are kept.
+            var enumerationOptions = new EnumerationOptions { RecurseSubdirectories = includeSubDirs, IgnoreInaccessible = true, AttributesToSkip = 0 };
 
             foreach (var sourceDir in sourceDirs)
             {
                 try
                 {
-                    foreach (var file in Directory.GetFiles(sourceDir, "*.*", searchOption))
+                    foreach (var file in Directory.GetFiles(sourceDir, "*.*", enumerationOptions))
                     {
                         var ext = Path.GetExtension(file);
                         if (normalizedExts.Contains(ext))

@@ -74,6 +74,52 @@ public class BackupEngineTests : HomeTest
         Assert.Equal("バックアップ先が設定されていません。", engine.ExecuteBackup(BackupTriggerType.Manual).ErrorMessage);
     }
 
+    [Fact]
+    public void BackupKeepsBothFilesWhenTwoSourcesHoldTheSameName()
+    {
+        WriteSource("GEMINI.md", "# a");
+        var other = Path.Combine(Home, "other");
+        Directory.CreateDirectory(other);
+        File.WriteAllText(Path.Combine(other, "GEMINI.md"), "# b");
+        var config = new ConfigService();
+        config.Config.SourceDirectories.Add(other);
+
+        var result = new BackupEngine(config).ExecuteBackup(BackupTriggerType.Manual);
+
+        var data = Path.Combine(SnapshotFolder(config, result.SnapshotId!), "data");
+        Assert.Equal(2, result.FilesCount);
+        Assert.Equal(new[] { "# a", "# b" }, Directory.GetFiles(data, "*", SearchOption.AllDirectories).Select(File.ReadAllText).Order());
+    }
+
+    [Fact]
+    public void BackupSkipsAFolderItCannotOpenAndFailsCleanlyOnAFileItCannotCopy()
+    {
+        WriteSource("GEMINI.md", "# a");
+        WriteSource("locked/deep.md", "# b");
+        var locked = Path.Combine(Gemini, "locked");
+        var config = new ConfigService();
+        var engine = new BackupEngine(config);
+
+        // Root opens any folder, so the locked folder shows its fault only to other users.
+        File.SetUnixFileMode(locked, UnixFileMode.None);
+        try
+        {
+            Assert.True(engine.ExecuteBackup(BackupTriggerType.Manual).IsSuccess);
+        }
+        finally
+        {
+            File.SetUnixFileMode(locked, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        }
+
+        // A link whose file is gone is listed but cannot be copied.
+        File.CreateSymbolicLink(Path.Combine(Gemini, "gone.md"), Path.Combine(Home, "missing.md"));
+        var failed = engine.ExecuteBackup(BackupTriggerType.Manual);
+
+        Assert.StartsWith("ファイルコピー失敗: ", failed.ErrorMessage);
+        Assert.Single(engine.LoadHistory(config.Config.DestinationDirectory));
+        Assert.Single(Directory.GetDirectories(Path.Combine(config.Config.DestinationDirectory, "snapshots"), "snapshot_*", SearchOption.AllDirectories));
+    }
+
     [Theory]
     [InlineData(2, 2)]
     [InlineData(0, 3)]
