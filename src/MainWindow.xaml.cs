@@ -40,16 +40,12 @@ namespace LantaRa
 
             InitializeTrayIcon();
 
-            Loaded += OnWindowLoaded;
+            // Subscribed here, not on Loaded, because a window started with --minimized is never
+            // shown; the scheduler raises this on a timer thread, so the handler runs on this
+            // window's dispatcher. On every run the dashboard handler and this one both fire.
+            _viewModel.SchedulerService.BackupCompleted += result => Dispatcher.Invoke(() => OnSchedulerBackupCompleted(result));
             Closing += OnWindowClosing;
             StateChanged += OnWindowStateChanged;
-        }
-
-        private void OnWindowLoaded(object sender, RoutedEventArgs e)
-        {
-            // Subscribed on Loaded, when the view model and its scheduler already exist; on every
-            // run the dashboard handler and this one both fire.
-            _viewModel.SchedulerService.BackupCompleted += OnSchedulerBackupCompleted;
         }
 
         private void InitializeTrayIcon()
