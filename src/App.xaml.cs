@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Threading;
 using LantaRa.Services;
@@ -37,7 +38,7 @@ namespace LantaRa
             base.OnStartup(e);
 
             // エディションモードの検査 (--personal)
-            if (System.Linq.Enumerable.Any(e.Args, arg => arg.Equals("--personal", StringComparison.OrdinalIgnoreCase)))
+            if (e.Args.Any(arg => arg.Equals("--personal", StringComparison.OrdinalIgnoreCase)))
             {
                 // This must run before MainWindow is constructed, since the window reads the
                 // edition flag once in its constructor to pick the title.
@@ -49,7 +50,7 @@ namespace LantaRa
             this.MainWindow = mainWindow;
 
             // 起動引数に --minimized がある場合は最小化して起動
-            if (System.Linq.Enumerable.Any(e.Args, arg => arg.Equals("--minimized", StringComparison.OrdinalIgnoreCase)))
+            if (e.Args.Any(arg => arg.Equals("--minimized", StringComparison.OrdinalIgnoreCase)))
             {
                 mainWindow.WindowState = WindowState.Minimized;
                 // Setting Minimized before Hide leaves the window minimized, and the tray restore

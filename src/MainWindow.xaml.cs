@@ -33,10 +33,9 @@ namespace LantaRa
             _viewModel = new MainViewModel();
             DataContext = _viewModel;
 
-            var title = TemplateService.IsPersonalEdition
+            Title = TemplateService.IsPersonalEdition
                 ? "JalraTia Antigravity Backup (Personal Edition)"
                 : "JalraTia Antigravity Backup";
-            Title = title;
 
             InitializeTrayIcon();
 
@@ -190,12 +189,12 @@ namespace LantaRa
         {
             // The stored setting is matched by description text or enum name; anything unknown
             // counts as All.
-            var modeObj = EnumExtensions.FromDescription(_viewModel.ConfigService.Config.NotificationMode, NotificationMode.All);
-            if (modeObj == NotificationMode.None) return;
+            var mode = EnumExtensions.FromDescription(_viewModel.ConfigService.Config.NotificationMode, NotificationMode.All);
+            if (mode == NotificationMode.None) return;
 
             if (result.IsSuccess)
             {
-                if (modeObj == NotificationMode.All)
+                if (mode == NotificationMode.All)
                 {
                     ShowTrayNotification("定期バックアップ完了", $"スナップショットを正常に保存しました ({result.FilesCount} 件)", ToolTipIcon.Info);
                 }

@@ -10,10 +10,10 @@ public static partial class EnumExtensions
     /// </summary>
     public static string GetDescription(this Enum value)
     {
-        var fi = value.GetType().GetField(value.ToString());
-        if (fi == null) return value.ToString();
+        var field = value.GetType().GetField(value.ToString());
+        if (field == null) return value.ToString();
 
-        var attributes = (System.ComponentModel.DescriptionAttribute[])fi.GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false);
+        var attributes = (DescriptionAttribute[])field.GetCustomAttributes(typeof(DescriptionAttribute), false);
         return attributes.Length > 0 ? attributes[0].Description : value.ToString();
     }
 }

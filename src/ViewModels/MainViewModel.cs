@@ -82,7 +82,7 @@ namespace LantaRa.ViewModels
                 HistoryVM.RefreshHistory();
             };
 
-            SwitchTabCommand = new RelayCommand<NavigationTab>(tab => this.CurrentTab = tab);
+            SwitchTabCommand = new RelayCommand<NavigationTab>(tab => CurrentTab = tab);
             QuickBackupCommand = DashboardVM.BackupNowCommand;
         }
 

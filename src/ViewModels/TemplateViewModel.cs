@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
-using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Input;
 using LantaRa.Models;
@@ -188,8 +187,8 @@ namespace LantaRa.ViewModels
 
             // The first configured source folder is the target; without one it falls back to
             // ".gemini" under the user profile, matching the restore target.
-            var sourceRoot = _configService.Config.SourceDirectories.FirstOrDefault() ?? System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".gemini");
-            var targetPath = System.IO.Path.Combine(sourceRoot, SelectedTemplate.TargetFileName);
+            var sourceRoot = _configService.Config.SourceDirectories.FirstOrDefault() ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".gemini");
+            var targetPath = Path.Combine(sourceRoot, SelectedTemplate.TargetFileName);
 
             var result = MessageBox.Show($"テンプレート [{SelectedTemplate.Title}] を\n[{targetPath}]\nに上書き適用しますか？",
                 "適用確認", MessageBoxButton.YesNo, MessageBoxImage.Question);
@@ -218,13 +217,13 @@ namespace LantaRa.ViewModels
         /// </summary>
         private void ImportFromCurrentFile()
         {
-            var sourceRoot = _configService.Config.SourceDirectories.FirstOrDefault() ?? System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".gemini");
+            var sourceRoot = _configService.Config.SourceDirectories.FirstOrDefault() ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".gemini");
             var imported = _templateService.ImportFromCurrent(sourceRoot, "GEMINI.md");
 
             // A null result is shown as a missing file.
             if (imported is null)
             {
-                MessageBox.Show($"対象ファイル [{System.IO.Path.Combine(sourceRoot, "GEMINI.md")}] が見つかりませんでした。", "取込不可", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show($"対象ファイル [{Path.Combine(sourceRoot, "GEMINI.md")}] が見つかりませんでした。", "取込不可", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
